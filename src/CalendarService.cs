@@ -6,7 +6,6 @@ using System.Windows.Forms;
 using Google.Apis.Calendar.v3;
 using Google.Apis.Calendar.v3.Data;
 using Google.Apis.Services;
-using Google.GData.Client;
 using Google.Apis.Auth.OAuth2;
 using Microsoft.Win32;
 using Google.Apis.Util.Store;
@@ -20,7 +19,6 @@ using System.IO;
 using Google.Apis.Util;
 using Google.Apis;
 using Google.Apis.Requests;
-using AppLib;
 using System.Text.RegularExpressions;
 using System.Net;
 using System.Collections.Specialized;
@@ -85,10 +83,12 @@ namespace GoogleLib.Service
                 ClientSecret = KeyChain.SecretKey
             };
 
+            // A null factory leaves both the sign-in flow and the service on their default HTTP client.
+            var httpClientFactory = this.Proxy == null ? null : Google.Apis.Http.HttpClientFactory.ForProxy(this.Proxy);
             UserCredential credential;
             try
             {
-                credential = AuthorizeAsyncCore(clientSecrets, new[] { Google.Apis.Calendar.v3.CalendarService.Scope.Calendar }, _userName, _userNameKey, CancellationToken.None, this.AuthMode, _dataStore);
+                credential = AuthorizeAsyncCore(clientSecrets, new[] { Google.Apis.Calendar.v3.CalendarService.Scope.Calendar }, _userName, _userNameKey, CancellationToken.None, this.AuthMode, _dataStore, httpClientFactory);
 
                 // A null credential returns without setting _authenticator, so Authenticate will
                 // then throw "Service not initialized".
@@ -109,17 +109,19 @@ namespace GoogleLib.Service
             this._authenticator = new BaseClientService.Initializer
             {
                 HttpClientInitializer = credential,
+                HttpClientFactory = httpClientFactory,
                 ApplicationName = "gSyncit"
             };
         }
         
-        static UserCredential AuthorizeAsyncCore(ClientSecrets clientSecrets, IEnumerable<string> scopes, string email, string user, CancellationToken taskCancellationToken, AuthMode authMode, IDataStore dataStore = null)
+        static UserCredential AuthorizeAsyncCore(ClientSecrets clientSecrets, IEnumerable<string> scopes, string email, string user, CancellationToken taskCancellationToken, AuthMode authMode, IDataStore dataStore = null, Google.Apis.Http.IHttpClientFactory httpClientFactory = null)
         {
             var initializer = new GoogleAuthorizationCodeFlow.Initializer
             {
                 ClientSecrets = clientSecrets,
                 Scopes = scopes,
-                DataStore = dataStore
+                DataStore = dataStore,
+                HttpClientFactory = httpClientFactory
             };
 
             var codeReceiver = new NativeServiceCodeReceiver() { Username = email, AuthMode = authMode };
@@ -349,7 +351,7 @@ namespace GoogleLib.Service
 
             if (event1.Recurrence != null)
             {
-                DateTime? date = GetEventDate(event1.Start);
+                DateTime? date = GetDate(event1.Start);
 
                 if (date == null)
                     return false;
@@ -641,14 +643,12 @@ namespace GoogleLib.Service
                 request.SendNotifications = false;
                 batch.Queue<Event>(request, (content, error, i, message) =>
                 {
-                    // events[i] uses the batch-relative index, so it matches the input list only
-                    // within the first batch.
-                    results.Add(new SyncResult<Event>() { Item = events[i], Error = error, Message = message.StatusCode.ToString(), Index = i, Status = (BatchStatusCode)message.StatusCode });
+                    results.Add(new SyncResult<Event>() { Item = event1, Error = error, Message = message.StatusCode.ToString(), Index = i, Status = (BatchStatusCode)message.StatusCode });
 
                     // 404 and 410 mean the event is already gone on the server, so it is still
                     // removed from the cache.
                     if (error == null || error.Code == 404 || error.Code == 410 || error.Code == 200)
-                        this._cache.RemoveObject<Event>(events[i].Id, calendarId);                        
+                        this._cache.RemoveObject<Event>(event1.Id, calendarId);                        
                 });
 
                 counter++;
@@ -688,7 +688,7 @@ namespace GoogleLib.Service
                     if (x.Start == null || x.Status == "cancelled" )
                         return false;
 
-                    return (GetEventDate(x.Start)== startDate && 
+                    return (GetDate(x.Start)== startDate && 
                             (String.IsNullOrEmpty(x.Summary) || String.IsNullOrEmpty(title)) && 
                             isException == (x.RecurringEventId != null));
                 }).ToList();
@@ -701,7 +701,7 @@ namespace GoogleLib.Service
                 // cannot throw.
                 x.Summary = x.Summary == null ? "" : x.Summary;
 
-                return (GetEventDate(x.Start) == startDate) &&
+                return (GetDate(x.Start) == startDate) &&
                         string.Compare(x.Summary.Trim(), title.Trim(), true) == 0 &&
                         (isException == (x.RecurringEventId != null));                        
             }).ToList();
@@ -838,8 +838,8 @@ namespace GoogleLib.Service
         }
         public bool IsAllDay(Google.Apis.Calendar.v3.Data.Event entry)
         {
-            // Two Date-only values compare equal even when both are null.
-            return entry.Start.Date == entry.End.Date;
+            // An all-day event starts on a date; a timed one has no Date.
+            return entry.Start.Date != null;
         }
         public void Dispose()
         {            
