@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Globalization;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Security;
@@ -106,6 +107,14 @@ namespace GoogleServer
                         var body = new byte[headers.ContainsKey("content-length") ? int.Parse(headers["content-length"]) : 0];
                         for (int read = 0; read < body.Length; )
                             read += stream.Read(body, read, body.Length - read);
+
+                        // The client library sends its JSON bodies gzipped.
+                        if (headers.ContainsKey("content-encoding"))
+                            using (var unzipped = new MemoryStream())
+                            {
+                                new GZipStream(new MemoryStream(body), CompressionMode.Decompress).CopyTo(unzipped);
+                                body = unzipped.ToArray();
+                            }
 
                         Reply reply;
                         lock (accounts)
