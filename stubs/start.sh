@@ -16,7 +16,8 @@ if [ ! -f "$cert/cert.pfx" ]; then
     -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1
 fi
 cert-sync --user "$cert/cert.pem" >/dev/null
-dotnet build "$here/Server" -o "$here/Server/bin/out" >&2
+# Built without the proxy, which an earlier run may have left exported.
+env -u https_proxy -u http_proxy dotnet build "$here/Server" -o "$here/Server/bin/out" >&2
 listening() { (: </dev/tcp/127.0.0.1/"$port") 2>/dev/null; }
 if ! listening; then
   nohup mono "$here/Server/bin/out/GoogleServer.exe" "$port" "$cert/cert.pfx" >"$here/server.log" 2>&1 &

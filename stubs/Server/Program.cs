@@ -72,8 +72,8 @@ namespace GoogleServer
         }
 
         /// <summary>
-        /// Serves one connection: a CONNECT turns it into TLS to the named host, then requests are
-        /// answered one after another while the client keeps it open.
+        /// Serves one connection: a CONNECT turns it into TLS to the named host, then one request is
+        /// answered.
         /// </summary>
         static void Serve(TcpClient client)
         {
@@ -121,8 +121,11 @@ namespace GoogleServer
                             reply = Handle(request[0], new Uri(request[1].StartsWith("/") ? "https://" + host + request[1] : request[1]), headers, Encoding.UTF8.GetString(body));
                         var bytes = Encoding.UTF8.GetBytes(reply.Body);
                         Write(stream, "HTTP/1.1 " + reply.Status + " " + (HttpStatusCode)reply.Status + "\r\nContent-Type: " + reply.ContentType
-                            + "\r\nContent-Length: " + bytes.Length + (reply.Location == null ? "" : "\r\nLocation: " + reply.Location) + "\r\n\r\n");
+                            + "\r\nContent-Length: " + bytes.Length + "\r\nConnection: close" + (reply.Location == null ? "" : "\r\nLocation: " + reply.Location) + "\r\n\r\n");
                         stream.Write(bytes, 0, bytes.Length);
+                        // Each answer closes its connection: under Mono an idle TLS connection holds a
+                        // pool thread, and the clients' connections would starve the server's handshakes.
+                        break;
                     }
                 }
                 catch (Exception ex)
