@@ -8,7 +8,8 @@ port=${GOOGLE_STANDIN_PORT:-8443}
 cert="$here/cert"
 if [ ! -f "$cert/cert.pfx" ]; then
   mkdir -p "$cert"
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Stand-in Google" \
+  # A subject of its own, since Mono's trust store files certificates by subject.
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Stand-in Google $(date +%s%N)" \
     -addext "subjectAltName=DNS:accounts.google.com,DNS:oauth2.googleapis.com,DNS:www.googleapis.com,DNS:tasks.googleapis.com" \
     -addext "basicConstraints=critical,CA:TRUE" -keyout "$cert/key.pem" -out "$cert/cert.pem" 2>/dev/null
   # Mono reads PKCS#12 files written with the older algorithms only.
