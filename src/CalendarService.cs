@@ -59,7 +59,7 @@ namespace GoogleLib.Service
                 userName = "";
 
             // The cache directory is per user. A null user name maps to the shared root.
-            return new CalendarService(new JsonObjectCache(Path.Combine(cacheDir,@"Cache\Google", userName), JsonObjectCache.CacheMode.MultiFile, "cache") { fipsCompliance = fipsComplaint }, "gSyncit");
+            return new CalendarService(new JsonObjectCache(Path.Combine(cacheDir,@"Cache\Google", userName), JsonObjectCache.CacheMode.MultiFile, "cache") { fipsCompliance = fipsComplaint }, appName);
         }
         private CalendarService(JsonObjectCache cache, string appName = "gSyncit")
         {
@@ -324,7 +324,7 @@ namespace GoogleLib.Service
 
             if (event1.Recurrence == null || !event1.Recurrence.Any())
             {                
-                if ( event1.Start.Date != null || event1.Start?.DateTime != null)
+                if ( event1.Start?.Date != null || event1.Start?.DateTime != null)
                     return Between(event1.Start, startTime, endTime);
 
                 return false;
@@ -712,7 +712,7 @@ namespace GoogleLib.Service
             Google.Apis.Calendar.v3.Data.CalendarListEntry calendar1 = new Google.Apis.Calendar.v3.Data.CalendarListEntry();
             calendar1.Summary = calendarName;
 
-            calendar1.TimeZone = "America/New_York";
+            calendar1.TimeZone = timeZone;
 
             return this.InsertCalendar(calendar1);
         }
@@ -775,8 +775,9 @@ namespace GoogleLib.Service
 
             Google.Apis.Calendar.v3.Data.Calendar listEntry = new Google.Apis.Calendar.v3.Data.Calendar();
             listEntry.Summary = upsertCalendarList.Summary;
+            listEntry.TimeZone = upsertCalendarList.TimeZone;
             
-            // Only the summary is sent when the calendar is created. The list entry is then
+            // Only the summary and time zone are sent when the calendar is created. The list entry is then
             // fetched so the cache holds the same shape that GetCalendarList stores.
             listEntry = service.Calendars.Insert(listEntry).Execute();
 

@@ -138,10 +138,12 @@ namespace GoogleLib.Service
                         // The username is escaped so an address containing '+' or '&' cannot
                         // corrupt the query string; a null username sends an empty hint.
                         pro = launchBrowser(authorizationUrl + "&login_hint=" + Uri.EscapeDataString(this.Username ?? string.Empty));
-                        pro.EnableRaisingEvents = true;
-                        // If the browser is closed without completing sign-in, a request to our
+                        // Only a browser started with -nomerge is the sign-in window itself; any
+                        // other hands the page to an instance already running and exits at once.
+                        // If that window is closed without completing sign-in, a request to our
                         // own redirect URI unblocks GetContextAsync so the await does not hang
                         // forever.
+                        pro.EnableRaisingEvents = pro.StartInfo.Arguments.StartsWith("-nomerge ");
                         pro.Exited += (sender, args) =>
                         {
                             if (!_authValues.HasKeys())
@@ -177,7 +179,15 @@ namespace GoogleLib.Service
                                     }
                                 }
                             }
-                            catch (Exception ex) { }
+                            catch (Exception ex)
+                            {
+                                // The error is handed to the listener, so the sign-in fails with it
+                                // instead of waiting for a redirect that cannot come.
+                                using (var webclient = new WebClient())
+                                {
+                                    webclient.DownloadDataAsync(new Uri(this.RedirectUri + "?error=" + Uri.EscapeDataString(ex.Message)));
+                                }
+                            }
                         });
 
                         browserWindow.SetApartmentState(ApartmentState.STA);
@@ -185,8 +195,11 @@ namespace GoogleLib.Service
                     }
 
                     // Completes on the first request to the prefix, whether it is the real
-                    // redirect or one of the self-requests above.
-                    var context = await request.GetContextAsync().ConfigureAwait(false);
+                    // redirect or one of the self-requests above, unless the caller cancels first.
+                    var getContext = request.GetContextAsync();
+                    await Task.WhenAny(getContext, Task.Delay(Timeout.Infinite, taskCancellationToken)).ConfigureAwait(false);
+                    taskCancellationToken.ThrowIfCancellationRequested();
+                    var context = await getContext.ConfigureAwait(false);
                     // Captured before responding so the exited handler sees keys and skips its
                     // wake-up request.
                     _authValues = context.Request.QueryString;
@@ -209,10 +222,10 @@ namespace GoogleLib.Service
                         pro.CloseMainWindow();
 
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (!taskCancellationToken.IsCancellationRequested)
                 {
                     // Errors are shown rather than thrown, so the caller receives whatever values
-                    // were captured, possibly none.
+                    // were captured, possibly none. A cancellation is thrown to the caller.
                     MessageBox.Show(ex.Message);
                 }
                 finally

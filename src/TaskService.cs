@@ -54,7 +54,7 @@ namespace GoogleLib.Service
                 JsonObjectCache.CacheMode.UseTempCache, "cache")
                 {
                     fipsCompliance = fipsComplaint
-                }, "gSyncit");
+                }, appName);
 
         }
 
@@ -177,6 +177,7 @@ namespace GoogleLib.Service
                 // instead of returning the stale set.
                 _cache.RemoveAllObjects<TaskList>("#tasklist");
 
+                var syncTime = DateTime.UtcNow;
                 var tasklists = GetTaskLists();
                 foreach (var list in tasklists)
                 {
@@ -186,8 +187,9 @@ namespace GoogleLib.Service
 
                 // The sync time is stored only after every list has been fetched, so an exception
                 // mid-loop leaves the previous time and the next refresh fetches those changes
-                // again.
-                syncState.LastSync = DateTime.UtcNow;
+                // again. It is the time the fetching began, so a change made meanwhile is fetched
+                // next time.
+                syncState.LastSync = syncTime;
                 _cache.AddObject("Sync.Tasks", syncState, "#sync");
             }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -7,6 +8,7 @@ using System.Windows.Forms;
 using Google.Apis.Calendar.v3.Data;
 using GoogleLib.Authentication;
 using GoogleLib.Service;
+using Microsoft.Win32;
 using ObjectCache;
 using Xunit;
 
@@ -51,6 +53,29 @@ namespace GoogleLib.Tests
         }
 
         [Fact]
+        public void SignsInThroughABrowserThatHandsThePageToOneAlreadyRunning()
+        {
+            // The user's browser is already running: the one started hands it the page and exits at once,
+            // and the user signs in there a moment later.
+            var bin = Directory.CreateDirectory(Path.Combine(Accounts.CacheRoot, "running-browser")).FullName;
+            File.WriteAllText(Path.Combine(bin, "chrome.exe"), "#!/bin/sh\n(sleep 2; iexplore.exe \"$1\") &\n");
+            Process.Start("chmod", "+x " + Path.Combine(bin, "chrome.exe")).WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+            var userChoice = @"Software\Microsoft\Windows\Shell\Associations\UrlAssociations\http\UserChoice";
+            using (var key = Registry.CurrentUser.CreateSubKey(userChoice))
+                key.SetValue("Progid", "ChromeHTML");
+            try
+            {
+                var user = Accounts.NewUser();
+                Assert.True(Accounts.Calendar(user).IsAuthorized(user));
+            }
+            finally
+            {
+                Registry.CurrentUser.DeleteSubKey(userChoice);
+            }
+        }
+
+        [Fact]
         public void ClosingTheSignInWindowFailsTheSignIn()
         {
             var user = Accounts.NewUser();
@@ -92,6 +117,7 @@ namespace GoogleLib.Tests
             elsewhere.DeleteEvent(new List<Event> { inserted[0].Item }, user);
             here.RefreshCache(null, user);
             Assert.Equal("cancelled", here.GetEvent(inserted[0].Item.Id, user).Status);
+            Assert.Equal(5, here.GetEvents(user, Start, Start.AddDays(7)).Count);
             here.Purge();
             Assert.Null(here.GetEvent(inserted[0].Item.Id, user));
             Assert.Equal(5, here.GetEvents(user).Count);

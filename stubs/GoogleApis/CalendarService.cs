@@ -272,6 +272,8 @@ namespace Google.Apis.Calendar.v3.Data
         public virtual string Id { get; set; }
         [JsonProperty("summary")]
         public virtual string Summary { get; set; }
+        [JsonProperty("timeZone")]
+        public virtual string TimeZone { get; set; }
     }
 
     public class Colors

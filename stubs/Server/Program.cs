@@ -300,8 +300,8 @@ namespace GoogleServer
             {
                 if ((string)event1["status"] == "cancelled")
                     return Error(410, "Resource has been deleted");
-                event1["status"] = "cancelled";
-                Change(event1, "calendar#event");
+                // A deleted event keeps only its id, the one field that Google guarantees of it.
+                Change(Replace(events, event1, new JObject { ["status"] = "cancelled" }, "id"), "calendar#event");
                 return new Reply { Status = 204 };
             }
             return Ok(Change(Replace(events, event1, item, "id", "iCalUID", "created"), "calendar#event", "status", "confirmed"));
