@@ -777,8 +777,8 @@ namespace GoogleLib.Service
             listEntry.Summary = upsertCalendarList.Summary;
             listEntry.TimeZone = upsertCalendarList.TimeZone;
             
-            // Only the summary and time zone are sent when the calendar is created. The list entry is then
-            // fetched so the cache holds the same shape that GetCalendarList stores.
+            // Only the summary and time zone are sent when the calendar is created. The list entry
+            // is then fetched so the cache holds the same shape that GetCalendarList stores.
             listEntry = service.Calendars.Insert(listEntry).Execute();
 
             var calendar = service.CalendarList.Get(listEntry.Id).Execute();

@@ -138,12 +138,14 @@ namespace GoogleLib.Service
                         // The username is escaped so an address containing '+' or '&' cannot
                         // corrupt the query string; a null username sends an empty hint.
                         pro = launchBrowser(authorizationUrl + "&login_hint=" + Uri.EscapeDataString(this.Username ?? string.Empty));
-                        // Only a browser started with -nomerge is the sign-in window itself; any
-                        // other hands the page to an instance already running and exits at once.
-                        // If that window is closed without completing sign-in, a request to our
+                        // A browser already running takes the page from the one started here,
+                        // which then exits at once; only a window of its own (-nomerge, or the
+                        // first instance) tells by exiting that it was closed.
+                        // If the browser is closed without completing sign-in, a request to our
                         // own redirect URI unblocks GetContextAsync so the await does not hang
                         // forever.
-                        pro.EnableRaisingEvents = pro.StartInfo.Arguments.StartsWith("-nomerge ");
+                        pro.EnableRaisingEvents = pro.StartInfo.Arguments.StartsWith("-nomerge ")
+                            || !Process.GetProcessesByName(Path.GetFileNameWithoutExtension(pro.StartInfo.FileName)).Any(x => x.Id != pro.Id);
                         pro.Exited += (sender, args) =>
                         {
                             if (!_authValues.HasKeys())

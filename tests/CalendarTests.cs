@@ -58,8 +58,10 @@ namespace GoogleLib.Tests
             // The user's browser is already running: the one started hands it the page and exits at once,
             // and the user signs in there a moment later.
             var bin = Directory.CreateDirectory(Path.Combine(Accounts.CacheRoot, "running-browser")).FullName;
+            File.Copy("/bin/sleep", Path.Combine(bin, "chrome"), true);
             File.WriteAllText(Path.Combine(bin, "chrome.exe"), "#!/bin/sh\n(sleep 2; iexplore.exe \"$1\") &\n");
-            Process.Start("chmod", "+x " + Path.Combine(bin, "chrome.exe")).WaitForExit();
+            Process.Start("chmod", "+x " + Path.Combine(bin, "chrome") + " " + Path.Combine(bin, "chrome.exe")).WaitForExit();
+            var running = Process.Start(Path.Combine(bin, "chrome"), "60");
             Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             var userChoice = @"Software\Microsoft\Windows\Shell\Associations\UrlAssociations\http\UserChoice";
             using (var key = Registry.CurrentUser.CreateSubKey(userChoice))
@@ -72,6 +74,7 @@ namespace GoogleLib.Tests
             finally
             {
                 Registry.CurrentUser.DeleteSubKey(userChoice);
+                running.Kill();
             }
         }
 
