@@ -123,15 +123,15 @@ namespace GoogleLib.Service
             NameValueCollection _authValues = new NameValueCollection();
             System.Diagnostics.Process pro = null;
             // The prefix must end with a slash, which the LoopbackCallback format guarantees.
-            using (var request = new System.Net.HttpListener())
+            using (var listener = new System.Net.HttpListener())
             {
-                request.Prefixes.Add(this.RedirectUri);
+                listener.Prefixes.Add(this.RedirectUri);
                 try
                 {
-                    request.Start();
+                    listener.Start();
 
                     GoogleLib.Authentication.AuthorizeWindow _authWindow = null;
-                    Thread browserWindow = null;
+                    Thread windowThread = null;
 
                     if (this.AuthMode == GoogleLib.Service.AuthMode.Native)
                     {
@@ -161,7 +161,7 @@ namespace GoogleLib.Service
                     {
                         // The embedded window needs its own STA thread with a modal loop, since
                         // the awaiting caller must stay free to accept the redirect.
-                        browserWindow = new System.Threading.Thread(() =>
+                        windowThread = new System.Threading.Thread(() =>
                         {
                             try
                             {
@@ -192,28 +192,28 @@ namespace GoogleLib.Service
                             }
                         });
 
-                        browserWindow.SetApartmentState(ApartmentState.STA);
-                        browserWindow.Start();
+                        windowThread.SetApartmentState(ApartmentState.STA);
+                        windowThread.Start();
                     }
 
                     // Completes on the first request to the prefix, whether it is the real
                     // redirect or one of the self-requests above, unless the caller cancels first.
-                    var getContext = request.GetContextAsync();
+                    var getContext = listener.GetContextAsync();
                     await Task.WhenAny(getContext, Task.Delay(Timeout.Infinite, taskCancellationToken)).ConfigureAwait(false);
                     taskCancellationToken.ThrowIfCancellationRequested();
                     var context = await getContext.ConfigureAwait(false);
                     // Captured before responding so the exited handler sees keys and skips its
                     // wake-up request.
                     _authValues = context.Request.QueryString;
-                    var clearResponse = context.Response;
+                    var response = context.Response;
 
                     // answer the browser with a page that closes itself
-                    using (var sw = new StreamWriter(clearResponse.OutputStream))
+                    using (var sw = new StreamWriter(response.OutputStream))
                     {
                         sw.WriteLine(ClosePageResponse);
                         sw.Flush();
                     }
-                    clearResponse.OutputStream.Close();
+                    response.OutputStream.Close();
 
                     // The window belongs to the STA thread, so it must be closed through
                     // BeginInvoke rather than directly from this thread.
@@ -232,7 +232,7 @@ namespace GoogleLib.Service
                 }
                 finally
                 {
-                    request.Close();
+                    listener.Close();
                 }
                 // Only the first value per key is kept when the query repeats a key.
                 return new AuthorizationCodeResponseUrl(_authValues.AllKeys.ToDictionary(k => k, k => _authValues[k]));
