@@ -130,8 +130,8 @@ namespace GoogleLib.Service
                 DataStore = dataStore
             });
 
-            var b = new AuthorizationCodeInstalledApp(flow, new NativeServiceCodeReceiver() { Username = email, AuthMode = authMode });
-            var result = b.AuthorizeAsync(user, taskCancellationToken);
+            var broker = new AuthorizationCodeInstalledApp(flow, new NativeServiceCodeReceiver() { Username = email, AuthMode = authMode });
+            var result = broker.AuthorizeAsync(user, taskCancellationToken);
             // Blocks until the authorization flow, which may prompt the user, completes.
             result.Wait();
             return result.Result;
@@ -161,7 +161,7 @@ namespace GoogleLib.Service
             var service = new TasksService(_authenticator);
             // Lists task lists only to prove the credentials work; an authorization failure
             // surfaces as an exception here.
-            var result = service.Tasklists.List().Execute();
+            service.Tasklists.List().Execute();
         }
 
         public void RefreshCache()
@@ -218,9 +218,9 @@ namespace GoogleLib.Service
                 if (result.Items == null)
                     break;
 
-                foreach (var task in result.Items)
+                foreach (var taskList in result.Items)
                 {
-                    _cache.AddObject(task.Id, task, "#tasklist");
+                    _cache.AddObject(taskList.Id, taskList, "#tasklist");
                 }
 
                 request.PageToken = result.NextPageToken;
@@ -559,7 +559,6 @@ namespace GoogleLib.Service
 
         public List<Google.Apis.Tasks.v1.Data.Task> FindTask(string listid, string title, DateTime? utcDueDate,bool searchHidden)
         {
-            var service = new TasksService(_authenticator);
             var tasks = GetTasks(listid, searchHidden);
             var result = new List<Google.Apis.Tasks.v1.Data.Task>();
             foreach (var task in tasks)
@@ -596,8 +595,8 @@ namespace GoogleLib.Service
         public Google.Apis.Tasks.v1.Data.TaskList InserTaskList(TaskList upsertTaskList)
         {
             var service = new TasksService(_authenticator);
-            var updateReq = service.Tasklists.Insert(upsertTaskList);
-            var taskList = updateReq.Execute();
+            var insertReq = service.Tasklists.Insert(upsertTaskList);
+            var taskList = insertReq.Execute();
             _cache.AddObject(taskList.Id, taskList, "#tasklist");
             return taskList;
         }
@@ -605,22 +604,21 @@ namespace GoogleLib.Service
         public string DeleteTaskList(string listId)
         {
             var service = new TasksService(_authenticator);
-            var updateReq = service.Tasklists.Delete(listId);
-            var result = updateReq.Execute();
+            var deleteReq = service.Tasklists.Delete(listId);
+            var result = deleteReq.Execute();
             _cache.RemoveObject<TaskList>(listId, "#tasklist");
             return result;
         }
 
         public Google.Apis.Tasks.v1.Data.TaskList FindTaskList(string title)
         {
-            var service = new TasksService(_authenticator);
-            var tasks = GetTaskLists();
-            foreach (var task in tasks)
+            var taskLists = GetTaskLists();
+            foreach (var taskList in taskLists)
             {
-                if (String.Compare(task.Title, title, true) == 0)
+                if (String.Compare(taskList.Title, title, true) == 0)
                 {
 
-                    return task;
+                    return taskList;
                 }
             }
 
@@ -629,14 +627,13 @@ namespace GoogleLib.Service
 
         public Google.Apis.Tasks.v1.Data.TaskList FindTaskListById(string id)
         {
-            var service = new TasksService(_authenticator);
-            var tasks = GetTaskLists();
-            foreach (var task in tasks)
+            var taskLists = GetTaskLists();
+            foreach (var taskList in taskLists)
             {
-                if (String.Compare(task.Id, id, true) == 0)
+                if (String.Compare(taskList.Id, id, true) == 0)
                 {
 
-                    return task;
+                    return taskList;
                 }
             }
 
