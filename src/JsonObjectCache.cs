@@ -64,7 +64,7 @@ namespace ObjectCache
         /// </summary>
         public void AddObject<T>(string id, T item, string section)
         {
-            GetSection(section)[id] = this.ObjectType == CacheObjectType.Json ? (object)JToken.FromObject(item) : item;
+            GetSection(section)[id] = this.ObjectType == CacheObjectType.Json ? JToken.FromObject(item) : item;
             _changed.Add(section);
         }
 
@@ -164,7 +164,7 @@ namespace ObjectCache
 
         string FileName(string section)
         {
-            using (HashAlgorithm hash = this.fipsCompliance ? (HashAlgorithm)SHA256.Create() : MD5.Create())
+            using (HashAlgorithm hash = this.fipsCompliance ? SHA256.Create() : MD5.Create())
                 return Path.Combine(_folder, _name + "." + BitConverter.ToString(hash.ComputeHash(Encoding.UTF8.GetBytes(section))).Replace("-", "") + ".json");
         }
     }
